@@ -32,6 +32,7 @@ namespace Wiper
 
             var buttons = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true };
             buttons.Controls.Add(Button("Refresh", (s, e) => RefreshDisks()));
+            buttons.Controls.Add(Button("SMART", OnSmart));
 
             var statusStrip = new StatusStrip();
             statusStrip.Items.Add(Status);
@@ -60,6 +61,48 @@ namespace Wiper
             Rows.RaiseListChangedEvents = true;
             Rows.ResetBindings();
             if (IsHandleCreated) grid.AutoResizeColumns(DataGridViewAutoSizeColumnsMode.AllCells);
+        }
+
+        private IEnumerable<PhysicalDisk> SelectedDisks()
+        {
+            return grid.SelectedRows.Cast<DataGridViewRow>().Select(r => Disks.First(d => d.Row == r.DataBoundItem));
+        }
+
+        /// <summary>
+        /// Shows the selected disk's SMART report in a small window: the summary and the attributes.
+        /// </summary>
+        private void OnSmart(object sender, EventArgs e)
+        {
+            var disk = SelectedDisks().FirstOrDefault();
+            if (disk == null) return;
+            SmartReport report;
+            try { report = disk.ReadSmart(); }
+            catch (Win32Exception ex) { MessageBox.Show(this, ex.Message, "SMART"); return; }
+            if (report == null)
+            {
+                MessageBox.Show(this, $"{disk.Row.Model} gives no SMART data.", "SMART");
+                return;
+            }
+
+            var window = new Form { Text = "SMART: " + disk.Row.Model, Width = 720, Height = 560 };
+            var attributes = new DataGridView
+            {
+                Dock = DockStyle.Fill,
+                ReadOnly = true,
+                AllowUserToAddRows = false,
+                DataSource = report.Attributes.ToList()
+            };
+            window.Controls.Add(attributes);
+            window.Controls.Add(new TextBox
+            {
+                Dock = DockStyle.Top,
+                Multiline = true,
+                ReadOnly = true,
+                Height = 160,
+                Text = report.Summary
+            });
+            window.Shown += (s, a) => attributes.AutoResizeColumns(DataGridViewAutoSizeColumnsMode.AllCells);
+            window.Show(this);
         }
 
         private static Button Button(string text, EventHandler onClick)

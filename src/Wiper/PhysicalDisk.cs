@@ -63,6 +63,43 @@ namespace Wiper
             }
         }
 
+        /// <summary>
+        /// SATA disks are asked through ATA pass-through first (thresholds from the DFP read), then
+        /// any disk through the legacy DFP calls, then WMI. Null when none of them has SMART data.
+        /// </summary>
+        public SmartReport ReadSmart()
+        {
+            byte[] data = null, thresholds = null;
+            bool? predictFail = null;
+            using (var h = NativeMethods.OpenPhysicalDrive(Number))
+            {
+                if (Protocol == DiskProtocol.SATA)
+                {
+                    try
+                    {
+                        AtaIoctl.SmartEnableOperations(h);
+                        data = AtaIoctl.ReadSmartData(h);
+                        thresholds = SmartLegacyDfp.TryReadSmartThresholds(h, Number);
+                    }
+                    catch (Win32Exception) { /* no ATA pass-through */ }
+                }
+                data ??= SmartLegacyDfp.TryReadSmartData(h, Number, out predictFail, out thresholds);
+            }
+            data ??= WmiSmartReader.TryReadSmartData(Number);
+            if (data == null) return null;
+
+            var attributes = SmartParser.ParseAtaSmartAttributes(data, thresholds);
+            int? temperature = SmartParser.TryGetTemperatureC(attributes);
+            bool failing = predictFail ?? SmartParser.HeuristicPredictFailure(attributes);
+            return new SmartReport
+            {
+                Attributes = attributes,
+                TemperatureC = temperature,
+                PredictFailure = failing,
+                Summary = SmartParser.BuildSummary(attributes, temperature, failing)
+            };
+        }
+
         // STORAGE_BUS_TYPE: 1 SCSI, 3 ATA, 7 USB, 8 RAID, 0x0A SAS, 0x0B SATA, 0x11 NVMe.
         private static DiskProtocol ToProtocol(byte busType)
         {

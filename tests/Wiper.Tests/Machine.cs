@@ -46,6 +46,17 @@ smart: 194 64 48 0 36
 smart: 197 100 100 0 3
 ";
 
+        public const string WmiOnlyDisk = @"size: 1048576
+device-bus: 0
+product: ST1000DM010-2EP102
+serial: ZN1ABC23
+answers: wmi
+interface: IDE
+pnp: SCSI\DISK&VEN_ST1000DM&PROD_010-2EP102\4&1C2D3E4F&0&010000
+smart: 190 65 55 45 35
+smart: 5 100 100 10 101
+";
+
         public const string UsbStick = @"size: 4194304
 device-bus: 7
 vendor: SanDisk
