@@ -1,14 +1,15 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 
 namespace Wiper
 {
     /// <summary>
-    /// The main window, built in code: one grid row per physical disk and a status line that
-    /// summarises the Operation column.
+    /// The main window, built in code: one grid row per physical disk, the wipe patterns beside it
+    /// and a status line that summarises the Operation column.
     /// </summary>
     internal sealed class MainForm : Form
     {
@@ -23,26 +24,43 @@ namespace Wiper
             SelectionMode = DataGridViewSelectionMode.FullRowSelect
         };
         internal readonly ToolStripStatusLabel Status = new ToolStripStatusLabel();
+        internal readonly ListBox Patterns = new ListBox { Dock = DockStyle.Fill, Font = new Font(FontFamily.GenericMonospace, 9) };
+        internal readonly TextBox PatternBox = new TextBox { Dock = DockStyle.Bottom };
+        internal readonly Label PatternMessage = new Label { Dock = DockStyle.Bottom, Height = 36, ForeColor = Color.DarkRed };
 
         public MainForm()
         {
             Text = "Wiper";
-            Width = 1250;
+            Width = 1400;
             Height = 480;
 
             var buttons = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true };
             buttons.Controls.Add(Button("Refresh", (s, e) => RefreshDisks()));
             buttons.Controls.Add(Button("SMART", OnSmart));
 
+            var patternButtons = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true };
+            patternButtons.Controls.Add(Button("Add", (s, e) => AddPattern()));
+            patternButtons.Controls.Add(Button("Change", (s, e) => ChangePattern()));
+            patternButtons.Controls.Add(Button("Remove", (s, e) => RemovePattern()));
+            var patternPanel = new Panel { Dock = DockStyle.Right, Width = 260 };
+            patternPanel.Controls.Add(Patterns);
+            patternPanel.Controls.Add(new Label { Text = "Patterns (hex), one pass each", Dock = DockStyle.Top });
+            patternPanel.Controls.Add(PatternBox);
+            patternPanel.Controls.Add(patternButtons);
+            patternPanel.Controls.Add(PatternMessage);
+
             var statusStrip = new StatusStrip();
             statusStrip.Items.Add(Status);
 
             Controls.Add(grid);
+            Controls.Add(patternPanel);
             Controls.Add(buttons);
             Controls.Add(statusStrip);
 
             grid.DataSource = Rows;
             Rows.ListChanged += (s, e) => Status.Text = grid.GetColumnSummary("Operation");
+            bsmarkers.loadMarkers();
+            ShowPatterns();
             RefreshDisks();
             Shown += (s, e) => grid.AutoResizeColumns(DataGridViewAutoSizeColumnsMode.AllCells);
         }
@@ -103,6 +121,50 @@ namespace Wiper
             });
             window.Shown += (s, a) => attributes.AutoResizeColumns(DataGridViewAutoSizeColumnsMode.AllCells);
             window.Show(this);
+        }
+
+        private void ShowPatterns()
+        {
+            Patterns.Items.Clear();
+            foreach (var pattern in bsmarkers.bsmarkerslist) Patterns.Items.Add(BitConverter.ToString(pattern).Replace("-", " "));
+        }
+
+        /// <summary>
+        /// The typed pattern, or null with a message when it is empty, has an odd digit count or a
+        /// non-hex digit.
+        /// </summary>
+        private byte[] ParsePattern()
+        {
+            byte[] pattern = null;
+            try { pattern = converters.HexStringToByteArray(PatternBox.Text); }
+            catch (FormatException) { /* a non-hex digit */ }
+            bool ok = pattern != null && pattern.Length > 0;
+            PatternMessage.Text = ok ? "" : "Type hex digits, two for each byte, e.g. DE AD BE EF.";
+            return ok ? pattern : null;
+        }
+
+        internal void AddPattern()
+        {
+            var pattern = ParsePattern();
+            if (pattern == null) return;
+            bsmarkers.addMaker(pattern);
+            ShowPatterns();
+        }
+
+        internal void ChangePattern()
+        {
+            if (Patterns.SelectedIndex < 0) return;
+            var pattern = ParsePattern();
+            if (pattern == null) return;
+            bsmarkers.updateMarker(Patterns.SelectedIndex, pattern);
+            ShowPatterns();
+        }
+
+        internal void RemovePattern()
+        {
+            if (Patterns.SelectedIndex < 0) return;
+            bsmarkers.removeMarker(Patterns.SelectedIndex);
+            ShowPatterns();
         }
 
         private static Button Button(string text, EventHandler onClick)
