@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Diagnostics;
 using System.Drawing;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 
 namespace Wiper
@@ -37,6 +39,7 @@ namespace Wiper
             var buttons = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true };
             buttons.Controls.Add(Button("Refresh", (s, e) => RefreshDisks()));
             buttons.Controls.Add(Button("SMART", OnSmart));
+            buttons.Controls.Add(Button("Wipe", OnWipe));
 
             var patternButtons = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true };
             patternButtons.Controls.Add(Button("Add", (s, e) => AddPattern()));
@@ -121,6 +124,62 @@ namespace Wiper
             });
             window.Shown += (s, a) => attributes.AutoResizeColumns(DataGridViewAutoSizeColumnsMode.AllCells);
             window.Show(this);
+        }
+
+        private void OnWipe(object sender, EventArgs e)
+        {
+            var disks = SelectedDisks().ToList();
+            if (disks.Count == 0 || MessageBox.Show(this, "Wipe " + string.Join(", ", disks.Select(d => d.Row.Model)) +
+                "? All data on it is lost.", "Wipe", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return;
+            foreach (var disk in disks) Wipe(disk);
+        }
+
+        /// <summary>
+        /// Wipes the disk in the background with the patterns (none: one pass of zeros). The row
+        /// changes only on the UI thread: throttled progress while it runs, then the final state,
+        /// after which late ticks are dropped. The returned task ends when the final state is
+        /// posted.
+        /// </summary>
+        internal Task Wipe(PhysicalDisk disk)
+        {
+            var row = disk.Row;
+            var patterns = bsmarkers.bsmarkerslist.Count > 0 ? bsmarkers.bsmarkerslist.ToList() : new List<byte[]> { new byte[1] };
+            var clock = Stopwatch.StartNew();
+            bool finished = false;
+
+            void Show((int Pass, long Written, long Length, int BadWrites) p)
+            {
+                long done = (p.Pass - 1) * p.Length + p.Written;
+                row.Pass = p.Pass;
+                row.CurrentLBA = (p.Written / 512).ToString();
+                row.Speed = $"{done / 1048576.0 / Math.Max(clock.Elapsed.TotalSeconds, 0.001):0.0} MB/s";
+                row.TimeElapsed = clock.Elapsed.ToString(@"hh\:mm\:ss");
+                row.Percent = (p.Length == 0 ? 100 : done * 100 / (patterns.Count * p.Length)).ToString();
+                row.BadSectors = p.BadWrites;
+            }
+
+            var progress = new ThrottledProgress<(int Pass, long Written, long Length, int BadWrites)>(
+                p => BeginInvoke(new Action(() => { if (!finished) Show(p); })));
+            row.Operation = "Wiping";
+            row.Pass = 0;
+            row.Percent = "0";
+            row.BadSectors = 0;
+            return Task.Run(() => disk.Wipe(patterns, progress)).ContinueWith(t =>
+            {
+                progress.Dispose();
+                BeginInvoke(new Action(() =>
+                {
+                    finished = true;
+                    if (t.IsFaulted)
+                    {
+                        row.Operation = "Failed";
+                        row.Message = t.Exception.InnerException.Message;
+                        return;
+                    }
+                    Show(t.Result);
+                    row.Operation = "Done";
+                }));
+            });
         }
 
         private void ShowPatterns()

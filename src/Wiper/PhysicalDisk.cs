@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 
 namespace Wiper
@@ -7,6 +9,8 @@ namespace Wiper
     /// </summary>
     internal sealed class PhysicalDisk
     {
+        private const int ChunkBytes = 1 << 20;
+
         public int Number { get; private set; }
         public DiskProtocol Protocol { get; private set; }
         public WipeRow Row { get; private set; }
@@ -98,6 +102,44 @@ namespace Wiper
                 PredictFailure = failing,
                 Summary = SmartParser.BuildSummary(attributes, temperature, failing)
             };
+        }
+
+        /// <summary>
+        /// Locks and dismounts the disk's volumes, then writes each pattern over the whole disk,
+        /// one pass per pattern, reporting after every chunk. A failed write is counted and passed
+        /// over. The volumes get their letters back at the end, also on failure. Returns the last
+        /// progress.
+        /// </summary>
+        public (int Pass, long Written, long Length, int BadWrites) Wipe(IReadOnlyList<byte[]> patterns,
+            IProgress<(int Pass, long Written, long Length, int BadWrites)> progress)
+        {
+            var last = (Pass: 0, Written: 0L, Length: 0L, BadWrites: 0);
+            using (var volumes = new VolumeDismounter())
+            {
+                volumes.LockAndDismount(WmiPartitionMapper.GetDriveLettersForPhysicalDisk(Number));
+                using (var h = NativeMethods.OpenPhysicalDrive(Number))
+                {
+                    long length = DiskCapacity.GetLengthBytes(h);
+                    var chunk = new byte[ChunkBytes];
+                    for (int pass = 1; pass <= patterns.Count; pass++)
+                    {
+                        // The pattern repeated past one chunk, so a chunk at any offset copies from it.
+                        byte[] pattern = patterns[pass - 1];
+                        var repeated = new byte[ChunkBytes + pattern.Length];
+                        for (int i = 0; i < repeated.Length; i++) repeated[i] = pattern[i % pattern.Length];
+
+                        for (long pos = 0; pos < length; pos += ChunkBytes)
+                        {
+                            int count = (int)Math.Min(ChunkBytes, length - pos);
+                            Buffer.BlockCopy(repeated, (int)(pos % pattern.Length), chunk, 0, count);
+                            bool written = NativeMethods.WriteAt(h, pos, chunk, count);
+                            last = (pass, pos + count, length, last.BadWrites + (written ? 0 : 1));
+                            progress.Report(last);
+                        }
+                    }
+                }
+            }
+            return last;
         }
 
         // STORAGE_BUS_TYPE: 1 SCSI, 3 ATA, 7 USB, 8 RAID, 0x0A SAS, 0x0B SATA, 0x11 NVMe.

@@ -8,23 +8,27 @@ using Xunit;
 namespace Wiper.Tests
 {
     /// <summary>
-    /// A stand-in machine in a temp folder: one diskN.txt per disk (the keys of stubs/machine).
+    /// A stand-in machine in a temp folder, which is also the working folder (patterns.xml): one
+    /// diskN.txt per disk (the keys of stubs/machine).
     /// </summary>
     internal sealed class Machine : IDisposable
     {
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "wiper-" + Guid.NewGuid().ToString("N"));
+        private readonly string previousDir = Directory.GetCurrentDirectory();
 
         public Machine(params string[] disks)
         {
             Directory.CreateDirectory(Dir);
             for (int n = 0; n < disks.Length; n++) File.WriteAllText(Path.Combine(Dir, $"disk{n}.txt"), disks[n]);
             Environment.SetEnvironmentVariable("WIPER_MACHINE", Dir);
+            Directory.SetCurrentDirectory(Dir);
         }
 
         public byte[] Image(int n) => File.ReadAllBytes(Path.Combine(Dir, $"disk{n}.img"));
 
         public void Dispose()
         {
+            Directory.SetCurrentDirectory(previousDir);
             Environment.SetEnvironmentVariable("WIPER_MACHINE", null);
             Directory.Delete(Dir, true);
         }

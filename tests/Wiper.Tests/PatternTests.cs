@@ -11,10 +11,8 @@ namespace Wiper.Tests
         [Fact]
         public void PatternsTypedInTheWindowAreAddedChangedRemovedAndKeptInPatternsXml()
         {
-            string cwd = Directory.GetCurrentDirectory();
-            using (var machine = new Machine())
+            using (new Machine())
             {
-                Directory.SetCurrentDirectory(machine.Dir);
                 try
                 {
                     using (var form = new MainForm())
@@ -50,7 +48,6 @@ namespace Wiper.Tests
                 }
                 finally
                 {
-                    Directory.SetCurrentDirectory(cwd);
                     bsmarkers.bsmarkerslist.Clear();
                 }
             }
