@@ -76,11 +76,8 @@ namespace Wiper
             foreach (var row in Rows) row.Dispose();
             Disks.Clear();
             Disks.AddRange(WmiDiskEnumerator.GetPhysicalDriveNumbers().Select(PhysicalDisk.Read));
-            Rows.RaiseListChangedEvents = false;
             Rows.Clear();
             foreach (var disk in Disks) Rows.Add(disk.Row);
-            Rows.RaiseListChangedEvents = true;
-            Rows.ResetBindings();
             if (IsHandleCreated) grid.AutoResizeColumns(DataGridViewAutoSizeColumnsMode.AllCells);
         }
 
