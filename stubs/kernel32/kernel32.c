@@ -7,6 +7,7 @@
  * A failed call sets errno to the Windows error code, which Mono hands to GetLastWin32Error.
  * Mono closes a SafeFileHandle itself, so CloseHandle never reaches this library.
  */
+#include <ctype.h>
 #include <errno.h>
 #include <fcntl.h>
 #include <stdint.h>
@@ -124,7 +125,7 @@ static int load_disk(int number, struct disk *d)
         else if (!strcmp(key, "predict-failure")) d->predict_failure = atoi(value);
         else if (!strcmp(key, "letters")) {
             for (int n = 0; *value && n < 26; value++)
-                if (*value >= 'A' && *value <= 'Z') d->letters[n++] = *value;
+                if (isalpha((unsigned char)*value)) d->letters[n++] = (char)toupper((unsigned char)*value);
         } else if (!strcmp(key, "bad") && d->nbad < 16 &&
                    sscanf(value, "%lld-%lld", &d->bad[d->nbad][0], &d->bad[d->nbad][1]) == 2) d->nbad++;
         else if (!strcmp(key, "smart") && d->nattrs < 30) {
