@@ -203,7 +203,7 @@ namespace Wiper
         {
             var pattern = ParsePattern();
             if (pattern == null) return;
-            bsmarkers.addMaker(pattern);
+            bsmarkers.addMarker(pattern);
             ShowPatterns();
         }
 

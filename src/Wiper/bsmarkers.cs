@@ -93,7 +93,7 @@ namespace Wiper
         /// Requires loadMarkers to have run first; until then the document has no root element to
         /// append to.
         /// </summary>
-        public static void addMaker(byte[] marker)
+        public static void addMarker(byte[] marker)
         {
             bsmarkerslist.Add(marker);
             string markerbase64 = Convert.ToBase64String(marker);
