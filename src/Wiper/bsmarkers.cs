@@ -36,11 +36,11 @@ namespace Wiper
 
             bsmarkerslist.Clear();
 
-            foreach (var node in nodes)
+            foreach (XmlNode node in nodes)
             {
                 // Text that is not valid base64 throws FormatException, leaving the list holding
                 // only the markers read so far.
-                byte[] marker = Convert.FromBase64String(((XmlNode)node).InnerText);
+                byte[] marker = Convert.FromBase64String(node.InnerText);
                 bsmarkerslist.Add(marker);
             }
 
