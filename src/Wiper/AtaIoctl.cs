@@ -96,13 +96,12 @@ namespace Wiper
                 // release.
                 Marshal.StructureToPtr(ptd, ptr, false);
 
-                uint returned;
                 bool ok = NativeMethods.DeviceIoControl(
                     h,
                     IOCTL_ATA_PASS_THROUGH_DIRECT,
                     ptr, (uint)size,
                     ptr, (uint)size,
-                    out returned,
+                    out _,
                     IntPtr.Zero);
 
                 if (!ok)
@@ -175,13 +174,12 @@ namespace Wiper
                 outPtr = Marshal.AllocHGlobal(size);
                 Marshal.StructureToPtr(ptd, outPtr, false);
 
-                uint returned;
                 bool ok = NativeMethods.DeviceIoControl(
                     h,
                     IOCTL_ATA_PASS_THROUGH_DIRECT,
                     outPtr, (uint)size,
                     outPtr, (uint)size,
-                    out returned,
+                    out _,
                     IntPtr.Zero);
 
                 if (!ok)

@@ -89,7 +89,6 @@ namespace Wiper
             // Output is STORAGE_PREDICT_FAILURE { ULONG PredictFailure; UCHAR VendorSpecific[512]; }
             int outSize = Marshal.SizeOf<STORAGE_PREDICT_FAILURE>();
             IntPtr outPtr = Marshal.AllocHGlobal(outSize);
-            uint returned;
 
             try
             {
@@ -100,7 +99,7 @@ namespace Wiper
                     0,
                     outPtr,
                     (uint)outSize,
-                    out returned,
+                    out _,
                     IntPtr.Zero);
 
                 if (!ok) return null;
@@ -158,7 +157,7 @@ namespace Wiper
                     DFP_RECEIVE_DRIVE_DATA,
                     inPtr, (uint)inSize,
                     outPtr, (uint)outSize,
-                    out uint returned,
+                    out uint _,
                     IntPtr.Zero);
 
                 if (!ok)
